@@ -8,7 +8,6 @@ using NORSAREL.Foundation.Sys;
 using NORSAREL.Foundation.Utilities;
 using Microsoft.ServiceFabric.Actors;
 using Microsoft.ServiceFabric.Actors.Runtime;
-using Microsoft.ServiceFabric.Data.Collections;
 
 namespace NORSAREL.Foundation.SF.Actors
 {

@@ -3,7 +3,6 @@ using NORSAREL.Foundation.Utilities;
 using Microsoft.ServiceFabric.Actors;
 using Microsoft.ServiceFabric.Actors.Client;
 using Microsoft.ServiceFabric.Actors.Runtime;
-using Microsoft.ServiceFabric.Services.Client;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel.DataAnnotations;
