@@ -79,7 +79,7 @@ namespace NORSAREL.Foundation.SF.Tests
 
             Assert.Equal(2, host.Logs.Entries.Count(e => e.EventId == 555 && e.Level == LogLevel.Warning && e.Exception is BrilatroApplicationException));
             Assert.False(host.Logs.Has(1004));
-            Assert.All(host.Channel.Items.OfType<RequestTelemetry>().Where(r => r.Name.EndsWith("/failing")).Skip(1), r => Assert.Equal(("500", false), (r.ResponseCode, r.Success)));
+            Assert.Equal(new[] { ("500", false), ("500", false) }, host.Channel.Items.OfType<RequestTelemetry>().Where(r => r.Name.EndsWith("/failing")).Select(r => (r.ResponseCode, r.Success.Value)));
         }
 
         [Fact]
