@@ -29,8 +29,16 @@ namespace NORSAREL.Foundation.SF.Tests
     /// </summary>
     public sealed class TestHost
     {
+        /// <summary>
+        /// Every service built here watches its settings files: polling keeps that off inotify's small
+        /// per-user limit.
+        /// </summary>
         [ModuleInitializer]
-        internal static void SetEnvironment() => Environment.SetEnvironmentVariable("BRILATROSF_ENVIRONMENT", "Test");
+        internal static void SetEnvironment()
+        {
+            Environment.SetEnvironmentVariable("BRILATROSF_ENVIRONMENT", "Test");
+            Environment.SetEnvironmentVariable("DOTNET_USE_POLLING_FILE_WATCHER", "true");
+        }
 
         public TestHost(params (string Path, string Content)[] files)
         {

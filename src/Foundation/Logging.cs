@@ -37,7 +37,6 @@ namespace NORSAREL.Foundation.AI
             {
                 Id = requestContext.Id,
             };
-            request.Context.Operation.Id = requestContext.Id;
             request.Context.Operation.ParentId = requestContext.ParentId;
             if (requestContext.User.Authenticated)
             {

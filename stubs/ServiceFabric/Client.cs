@@ -51,7 +51,7 @@ namespace Microsoft.ServiceFabric.Actors.Client
     /// Routes each interface call to the registered service's actor; the service is looked up on
     /// each call, so an unknown service fails the call.
     /// </summary>
-    public class ActorProxyDispatcher : DispatchProxy
+    internal class ActorProxyDispatcher : DispatchProxy
     {
         private static readonly MethodInfo s_castResult = typeof(ActorProxyDispatcher).GetMethod(nameof(CastResultAsync), BindingFlags.NonPublic | BindingFlags.Static);
 

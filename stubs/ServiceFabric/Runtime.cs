@@ -127,11 +127,9 @@ namespace Microsoft.ServiceFabric.Actors.Runtime
 
         internal IActorTimer RegisterTimer(Actor actor, Func<object, Task> asyncCallback, object state, TimeSpan dueTime, TimeSpan period)
         {
-            var timer = new ActorTimer();
-            var cancellation = CancellationTokenSource.CreateLinkedTokenSource(_closed.Token);
-            _ = RunAsync(dueTime, period, cancellation.Token, () => CallAsync(actor.Id, asyncCallback.Method.Name, ActorCallType.TimerMethod,
+            _ = RunAsync(dueTime, period, _closed.Token, () => CallAsync(actor.Id, asyncCallback.Method.Name, ActorCallType.TimerMethod,
                 _ => AspectInvoker.InvokeAsync(asyncCallback.Target, asyncCallback.Method, new[] { state })));
-            return timer;
+            return new ActorTimer();
         }
 
         internal async Task<IActorReminder> RegisterReminderAsync(ActorId actorId, string reminderName, byte[] state, TimeSpan dueTime, TimeSpan period)
