@@ -4,7 +4,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
+using NORSAREL.Foundation.Data;
+using NORSAREL.Foundation.SF.Actors;
 using NORSAREL.Foundation.SF.Actors.Helper;
 using Xunit;
 
@@ -116,7 +120,7 @@ namespace NORSAREL.Foundation.SF.Tests
         }
 
         [Fact]
-        public async Task AFrozenActorRefusesAllButTheManagementCalls()
+        public async Task ManagementCallsFreezeSetReloadAndRemoveTheState()
         {
             var (host, counter) = await InitializedCounterAsync("managed");
             await counter.AddAsync(1, Call("m1"));
@@ -132,6 +136,15 @@ namespace NORSAREL.Foundation.SF.Tests
             await counter.SetStateAsync(state.ToString());
             Assert.Equal(42, (int)JObject.Parse(await counter.GetStateAsync())["Count"]);
             Assert.Equal(new[] { ("managed", 42) }, host.Query("SELECT ActorId, Count FROM States", r => (r.GetString(0), r.GetInt32(1))));
+
+            using (var db = new BrilatroActorDbContext<CounterState>(null, Options.Create(new DataOptions { ConnectionString = host.ConnectionString }), NullLoggerFactory.Instance))
+            {
+                db.States.Single().Count = 7;
+                db.SaveChanges();
+            }
+
+            await counter.ReloadStateAsync();
+            Assert.Equal(7, (int)JObject.Parse(await counter.GetStateAsync())["Count"]);
 
             await counter.RemoveAsync();
             Assert.Empty(host.Query("SELECT ActorId FROM States", r => r.GetString(0)));

@@ -143,8 +143,9 @@ namespace NORSAREL.Foundation.SF.Actors
         /// </summary>
         public async Task ReloadStateAsync()
         {
-            // Only the state manager cache is cleared; State in memory is not read again here.
+            // The state manager cache is cleared first, so State is read again from the store.
             await this.StateManager.ClearCacheAsync();
+            await this.InternalReloadStateAsync();
         }
 
         /// <summary>
