@@ -51,6 +51,7 @@ namespace Microsoft.ServiceFabric.Actors.Runtime
     {
         private readonly Func<ActorService, ActorId, Actor> _actorFactory;
         private readonly Func<Actor, IActorStateProvider, IActorStateManager> _stateManagerFactory;
+        private readonly IActorStateProvider _stateProvider;
         private readonly ConcurrentDictionary<ActorId, ActorEntry> _actors = new ConcurrentDictionary<ActorId, ActorEntry>();
         private readonly ConcurrentDictionary<(ActorId, string), Reminder> _reminders = new ConcurrentDictionary<(ActorId, string), Reminder>();
         private readonly CancellationTokenSource _closed = new CancellationTokenSource();
@@ -59,26 +60,21 @@ namespace Microsoft.ServiceFabric.Actors.Runtime
             Func<Actor, IActorStateProvider, IActorStateManager> stateManagerFactory = null, IActorStateProvider stateProvider = null, ActorServiceSettings settings = null)
         {
             Context = context;
-            ActorTypeInformation = actorTypeInfo;
             _actorFactory = actorFactory;
             _stateManagerFactory = stateManagerFactory;
-            StateProvider = stateProvider;
+            _stateProvider = stateProvider;
         }
 
         public StatefulServiceContext Context { get; }
 
-        public ActorTypeInformation ActorTypeInformation { get; }
-
-        public IActorStateProvider StateProvider { get; }
-
         internal async Task OpenAsync()
         {
-            if (StateProvider == null)
+            if (_stateProvider == null)
             {
                 return;
             }
 
-            foreach (var actorReminders in await StateProvider.LoadRemindersAsync(_closed.Token))
+            foreach (var actorReminders in await _stateProvider.LoadRemindersAsync(_closed.Token))
             {
                 foreach (var reminder in actorReminders.Value)
                 {
@@ -108,7 +104,7 @@ namespace Microsoft.ServiceFabric.Actors.Runtime
                 if (entry.Actor == null)
                 {
                     var actor = _actorFactory(this, actorId);
-                    actor.StateManager = _stateManagerFactory?.Invoke(actor, StateProvider);
+                    actor.StateManager = _stateManagerFactory?.Invoke(actor, _stateProvider);
                     await actor.OnActivateAsync();
                     entry.Actor = actor;
                 }
@@ -135,9 +131,9 @@ namespace Microsoft.ServiceFabric.Actors.Runtime
         internal async Task<IActorReminder> RegisterReminderAsync(ActorId actorId, string reminderName, byte[] state, TimeSpan dueTime, TimeSpan period)
         {
             var reminder = new Reminder(reminderName, dueTime, period, state, _closed.Token);
-            if (StateProvider != null)
+            if (_stateProvider != null)
             {
-                await StateProvider.SaveReminderAsync(actorId, reminder);
+                await _stateProvider.SaveReminderAsync(actorId, reminder);
             }
 
             Schedule(actorId, reminder, dueTime);
@@ -153,9 +149,9 @@ namespace Microsoft.ServiceFabric.Actors.Runtime
 
         internal async Task UnregisterReminderAsync(ActorId actorId, IActorReminder reminder)
         {
-            if (StateProvider != null)
+            if (_stateProvider != null)
             {
-                await StateProvider.DeleteReminderAsync(actorId, reminder.Name);
+                await _stateProvider.DeleteReminderAsync(actorId, reminder.Name);
             }
 
             if (_reminders.TryRemove((actorId, reminder.Name), out var scheduled))
@@ -188,9 +184,9 @@ namespace Microsoft.ServiceFabric.Actors.Runtime
                 }
                 finally
                 {
-                    if (StateProvider != null)
+                    if (_stateProvider != null)
                     {
-                        await StateProvider.ReminderCallbackCompletedAsync(actorId, reminder);
+                        await _stateProvider.ReminderCallbackCompletedAsync(actorId, reminder);
                     }
                 }
             });
