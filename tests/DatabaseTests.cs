@@ -44,9 +44,9 @@ namespace NORSAREL.Foundation.SF.Tests
                 .SequenceEqual(new[] { ("soon", true, false) }));
 
             await counter.RemindAsync("hour", 3_600_000);
-            await counter.RemindAsync("later", 200);
+            await counter.RemindAsync("later", 500);
             await host.RegisterCounterAsync();
-            await TestHost.EventuallyAsync(() => CounterActor.Reminded.Contains("reminded/later:{\"Due\":200}"));
+            await TestHost.EventuallyAsync(() => CounterActor.Reminded.Contains("reminded/later:{\"Due\":500}"));
             Assert.Single(CounterActor.Reminded, "reminded/soon:{\"Due\":1}");
 
             var provider = new DatabaseActorStateProvider<CounterState>(ActorTypeInformation.Get(typeof(CounterActor)), new BrilatroActorDatabaseStorageProviderSettings(),
