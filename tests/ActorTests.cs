@@ -5,9 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
-using NORSAREL.Foundation.Data;
 using NORSAREL.Foundation.SF.Actors;
 using NORSAREL.Foundation.SF.Actors.Helper;
 using Xunit;
@@ -137,7 +135,7 @@ namespace NORSAREL.Foundation.SF.Tests
             Assert.Equal(42, (int)JObject.Parse(await counter.GetStateAsync())["Count"]);
             Assert.Equal(new[] { ("managed", 42) }, host.Query("SELECT ActorId, Count FROM States", r => (r.GetString(0), r.GetInt32(1))));
 
-            using (var db = new BrilatroActorDbContext<CounterState>(null, Options.Create(new DataOptions { ConnectionString = host.ConnectionString }), NullLoggerFactory.Instance))
+            using (var db = new BrilatroActorDbContext<CounterState>(null, host.DataOptions, NullLoggerFactory.Instance))
             {
                 db.States.Single().Count = 7;
                 db.SaveChanges();

@@ -2,11 +2,9 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
 using Microsoft.ServiceFabric.Actors;
 using Microsoft.ServiceFabric.Actors.Runtime;
 using Newtonsoft.Json.Linq;
-using NORSAREL.Foundation.Data;
 using NORSAREL.Foundation.SF.Actors;
 using NORSAREL.Foundation.SF.Actors.Helper;
 using Xunit;
@@ -50,7 +48,7 @@ namespace NORSAREL.Foundation.SF.Tests
             Assert.Single(CounterActor.Reminded, "reminded/soon:{\"Due\":1}");
 
             var provider = new DatabaseActorStateProvider<CounterState>(ActorTypeInformation.Get(typeof(CounterActor)), new BrilatroActorDatabaseStorageProviderSettings(),
-                NullLoggerFactory.Instance, Options.Create(new DataOptions { ConnectionString = host.ConnectionString }));
+                NullLoggerFactory.Instance, host.DataOptions);
             var loaded = (await provider.LoadRemindersAsync())[new ActorId("reminded")].ToDictionary(r => r.Name, r => r.RemainingDueTime);
             Assert.InRange(loaded["hour"], TimeSpan.FromMinutes(59), TimeSpan.FromHours(1));
             Assert.True(loaded["soon"] < TimeSpan.Zero, "a completed one-time reminder is not due again");

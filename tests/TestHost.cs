@@ -56,6 +56,7 @@ namespace NORSAREL.Foundation.SF.Tests
 
         public string ApplicationFolder { get; }
         public string ConnectionString { get; }
+        public IOptions<DataOptions> DataOptions => Options.Create(new DataOptions { ConnectionString = ConnectionString });
         public IActorServiceBuilder Builder { get; private set; }
         public LogCapture Logs { get; } = new LogCapture();
         public TelemetryCapture Channel { get; } = new TelemetryCapture();
@@ -66,7 +67,7 @@ namespace NORSAREL.Foundation.SF.Tests
         /// </summary>
         public TestHost WithDatabase<TState>(BrilatroActorDatabaseStorageProviderSettings settings = null) where TState : BrilatroActorState, new()
         {
-            using var db = new BrilatroActorDbContext<TState>(settings, Options.Create(new DataOptions { ConnectionString = ConnectionString }), NullLoggerFactory.Instance);
+            using var db = new BrilatroActorDbContext<TState>(settings, DataOptions, NullLoggerFactory.Instance);
             db.Database.EnsureCreated();
             return this;
         }
