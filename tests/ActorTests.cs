@@ -124,6 +124,8 @@ namespace NORSAREL.Foundation.SF.Tests
             await counter.AddAsync(1, Call("m1"));
 
             await counter.FreezeAsync();
+            await counter.ReloadStateAsync();
+            await counter.DumpStateAsync();
             Assert.Equal(EventCode.ActorIsFrozen, (await Assert.ThrowsAsync<BrilatroException>(() => counter.AddAsync(1, Call("m2")))).ErrorCode);
             Assert.Equal(1, (int)JObject.Parse(await counter.GetStateAsync())["Count"]);
             await counter.UnfreezeAsync();

@@ -21,7 +21,7 @@ namespace NORSAREL.Foundation.SF.Actors
         /// Methods that still run while the actor is frozen and that do not refresh
         /// LastActivingTime, so admin calls never keep an idle actor from being dumped or reloaded.
         /// </summary>
-        private static readonly string[] s_methodNames = { "FreezeAsync", "UnfreezeAsync", "ReloadAsync", "DumpAsync", "GetStateAsync", "SetStateAsync", "RemoveAsync", "GetInfoAsync" };
+        private static readonly string[] s_methodNames = { "FreezeAsync", "UnfreezeAsync", "ReloadStateAsync", "DumpStateAsync", "GetStateAsync", "SetStateAsync", "RemoveAsync", "GetInfoAsync" };
 
         protected BrilatroActorBase(ActorService actorService, ActorId actorId, System.IServiceProvider serviceProvider) : base(actorService, actorId, serviceProvider)
         {
