@@ -136,7 +136,7 @@ namespace NORSAREL.Foundation.SF
         /// <summary>
         /// Actor 不是 IBrilatroActor 类型
         /// </summary>
-        public const int ActorIsNotIBrilatroActor = 121072001;
+        public const int ActorIsNotIBrilatroActor = 121073001;
 
         /// <summary>
         /// 没有服务调用上下文参数

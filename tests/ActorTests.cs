@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.ApplicationInsights.DataContracts;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
@@ -33,6 +34,7 @@ namespace NORSAREL.Foundation.SF.Tests
             Assert.Equal(2, await counter.AddAsync(2, Call("s1")));
             Assert.Equal(5, await counter.AddAsync(3, Call("s2")));
             Assert.Equal(2, host.Logs.Entries.Count(e => e.EventId == 1001 && e.Message.Contains("AddAsync(s1) succeeded")));
+            Assert.Equal(3, host.Channel.Items.OfType<RequestTelemetry>().Count(r => r.Name.EndsWith("/repeat") && r.Success == true));
         }
 
         [Fact]
@@ -167,11 +169,17 @@ namespace NORSAREL.Foundation.SF.Tests
         [Fact]
         public async Task AStatelessActorAnswersActions()
         {
-            await new TestHost().RegisterAsync<EchoActor>(builder => builder.Build<EchoActor>((service, id, provider) => new EchoActor(service, id, provider)));
+            await new TestHost().RegisterAsync<EchoActor>(builder => builder.ConfigureServices(services => services.AddScoped<ScopedProbe>())
+                .Build<EchoActor>((service, id, provider) => new EchoActor(service, id, provider)));
             var echo = BrilatroActorHelper.GetActor<IEchoActor>(Guid.NewGuid());
 
             Assert.Equal("hi from anon-1", await echo.EchoAsync("hi", new ServiceCallContext { SequenceNumber = "e1", AnonymousUserId = "anon-1" }));
             Assert.Equal("hi from anon-1", await echo.EchoAsync("other", new ServiceCallContext { SequenceNumber = "e1", AnonymousUserId = "anon-2" }));
+
+            Assert.Equal(EventCode.ActorHasNotBeenInitialized, (await Assert.ThrowsAsync<BrilatroApplicationException>(() => echo.ProbeAsync(Call("e2")))).ErrorCode);
+            await echo.InitializeAsync();
+            Assert.Equal(EventCode.ActorHasAlreadyInitialized, (await Assert.ThrowsAsync<BrilatroApplicationException>(() => echo.InitializeAsync())).ErrorCode);
+            Assert.True((await echo.ProbeAsync(Call("e2"))).Disposed, "the request's scope is disposed when the request ends");
         }
 
         [Theory]

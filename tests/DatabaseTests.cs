@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.ServiceFabric.Actors;
 using Microsoft.ServiceFabric.Actors.Runtime;
@@ -27,6 +28,7 @@ namespace NORSAREL.Foundation.SF.Tests
             Assert.Equal(5, (int)state["Count"]);
             Assert.InRange((DateTimeOffset)state["CreateTime"], DateTimeOffset.Now.AddMinutes(-1), (DateTimeOffset)state["UpdateTime"]);
             Assert.True(host.Logs.Has(EventCode.ActorStateLoadCompleted, "CounterActor(kept)") && host.Logs.Has(EventCode.ActorStateSaveCompleted, "CounterActor(kept)"));
+            Assert.True(host.Logs.Has(RelationalEventId.CommandExecuted.Id, "@p0='?'") && !host.Logs.Has(RelationalEventId.CommandExecuted.Id, "'kept'"), "parameter values stay out of the logs");
             Assert.Equal(EventCode.ActorHasAlreadyInitialized, (await Assert.ThrowsAsync<BrilatroApplicationException>(() => counter.InitializeAsync())).ErrorCode);
         }
 

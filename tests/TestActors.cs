@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Text;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.ServiceFabric.Actors;
 using Microsoft.ServiceFabric.Actors.Runtime;
 using NORSAREL.Foundation.SF.Actors;
@@ -73,7 +74,15 @@ namespace NORSAREL.Foundation.SF.Tests
 
     public interface IEchoActor : IBrilatroStatelessActor
     {
+        Task InitializeAsync();
         Task<string> EchoAsync(string text, ServiceCallContext context);
+        Task<ScopedProbe> ProbeAsync(ServiceCallContext context);
+    }
+
+    public sealed class ScopedProbe : IDisposable
+    {
+        public bool Disposed { get; private set; }
+        public void Dispose() => Disposed = true;
     }
 
     public class EchoActor : BrilatroActorBase, IEchoActor
@@ -84,6 +93,12 @@ namespace NORSAREL.Foundation.SF.Tests
 
         [Action(4001, 4002)]
         public Task<string> EchoAsync(string text, ServiceCallContext context) => Task.FromResult($"{text} from {CurrentRequestContext.User.UserId}");
+
+        public Task InitializeAsync() => Task.CompletedTask;
+
+        [Action(4003, 4004)]
+        [RequireInitialized]
+        public Task<ScopedProbe> ProbeAsync(ServiceCallContext context) => Task.FromResult(ServiceProvider.GetRequiredService<ScopedProbe>());
     }
 
     [BrilatroActorStateDatabase("AttributedStates")]

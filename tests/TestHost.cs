@@ -83,7 +83,7 @@ namespace NORSAREL.Foundation.SF.Tests
                 Builder = new ActorServiceBuilder(context, actorType).ConfigureServices(services => services
                     .Configure<DataOptions>(options => options.ConnectionString = ConnectionString)
                     .AddSingleton(Telemetry)
-                    .AddSingleton<ILoggerFactory>(new LoggerFactory(new[] { Logs })));
+                    .AddLogging(logging => logging.AddProvider(Logs)));
                 return build(Builder);
             });
             return this;

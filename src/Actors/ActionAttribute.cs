@@ -61,6 +61,12 @@ namespace NORSAREL.Foundation.SF.Actors
 			// Still runs for a replayed call, so begin and success are logged for it as well.
 			brilatroActor.StartRequest(context);
 			brilatroActor.LogActionBegan(args.Method.Name, context.SequenceNumber);
+			// A replayed call skips the body and OnExit, so its request is completed here.
+			if (args.FlowBehavior == FlowBehavior.Return)
+			{
+				brilatroActor.RequestSucceeded();
+				brilatroActor.LogActionSucceeded(args.Method.Name, context.SequenceNumber, this.ActionEventCode, args.Arguments.ToArray());
+			}
 
 			base.OnEntry(args);
 		}

@@ -280,10 +280,10 @@ namespace NORSAREL.Foundation.SF.Actors
             _services.AddSingleton(ActorType);
             _services.AddSingleton(HostingEnvironment);
 
-            // One factory instance is registered here ahead of AddLogging. That call only adds its
-            // own ILoggerFactory when none exists, so this instance is the one resolved.
-            ILoggerFactory loggerFactory = new LoggerFactory();
-            _services.AddSingleton(_ => loggerFactory);
+            // The factory is registered here ahead of AddLogging, which then adds no ILoggerFactory
+            // of its own. It is built by the provider, so it gets the logging providers and filters
+            // that AddLogging and the delegates below register.
+            _services.AddSingleton<ILoggerFactory, LoggerFactory>();
 
             _services.AddLogging();
             _services.AddOptions();

@@ -109,7 +109,8 @@ namespace NORSAREL.Foundation.SF.Actors
             telemetryClient.TrackRequestContext(this.CurrentRequestContext);
 
             // Clearing the context is what lets the next StartRequest build a fresh context and
-            // scope.
+            // scope; the request's scope is disposed with it.
+            (this.CurrentRequestContext.Services as IDisposable)?.Dispose();
             this.CurrentRequestContext = null;
         }
         /// <summary>
@@ -121,6 +122,7 @@ namespace NORSAREL.Foundation.SF.Actors
             var telemetryClient = this.ServiceProvider.GetService<TelemetryClient>() ?? new TelemetryClient();
             telemetryClient.TrackRequestContext(this.CurrentRequestContext);
 
+            (this.CurrentRequestContext.Services as IDisposable)?.Dispose();
             this.CurrentRequestContext = null;
         }
         #endregion
@@ -410,7 +412,7 @@ namespace NORSAREL.Foundation.SF.Actors
             if (actorMethodContext.CallType == ActorCallType.ActorInterfaceMethod
                 && s_isInitializingActions.ContainsKey(actionKey))
             {
-                this.Initialized = this.Initialized;
+                this.Initialized = true;
             }
             await base.OnPostActorMethodAsync(actorMethodContext);
         }

@@ -41,7 +41,7 @@ namespace NORSAREL.Foundation.SF.Actors
                     // strategy.
                     options.EnableRetryOnFailure();
                 })
-                .EnableSensitiveDataLogging(true)
+                .EnableSensitiveDataLogging(false)
                 .UseLoggerFactory(_loggerFactory);
         }
 

@@ -33,10 +33,10 @@ namespace PostSharp.Aspects.Internals
         private static readonly ConcurrentDictionary<MethodInfo, OnMethodBoundaryAspect[]> s_aspects = new ConcurrentDictionary<MethodInfo, OnMethodBoundaryAspect[]>();
 
         /// <summary>
-        /// Calls the method as its woven form would run: each aspect's OnEntry; the body unless an
-        /// aspect asked to return (a returned Task is awaited); each aspect's OnExit, whether the body
-        /// succeeded or failed; then the body's exception, if any, goes on to the caller. Gives the
-        /// return value (a Task's result).
+        /// Calls the method as its woven form would run: each aspect's OnEntry; unless an aspect asked
+        /// to return (then the body and every OnExit are skipped), the body (a returned Task is
+        /// awaited) and each aspect's OnExit, whether the body succeeded or failed; then the body's
+        /// exception, if any, goes on to the caller. Gives the return value (a Task's result).
         /// </summary>
         public static async Task<object> InvokeAsync(object instance, MethodInfo method, object[] arguments)
         {
@@ -47,23 +47,25 @@ namespace PostSharp.Aspects.Internals
                 aspect.OnEntry(args);
             }
 
-            if (args.FlowBehavior != FlowBehavior.Return)
+            if (args.FlowBehavior == FlowBehavior.Return)
             {
-                try
-                {
-                    var returnValue = method.Invoke(instance, BindingFlags.DoNotWrapExceptions, null, arguments, null);
-                    if (returnValue is Task task)
-                    {
-                        await task;
-                        returnValue = method.ReturnType.IsGenericType ? method.ReturnType.GetProperty(nameof(Task<object>.Result)).GetValue(task) : null;
-                    }
+                return args.ReturnValue;
+            }
 
-                    args.ReturnValue = returnValue;
-                }
-                catch (Exception exception)
+            try
+            {
+                var returnValue = method.Invoke(instance, BindingFlags.DoNotWrapExceptions, null, arguments, null);
+                if (returnValue is Task task)
                 {
-                    args.Exception = exception;
+                    await task;
+                    returnValue = method.ReturnType.IsGenericType ? method.ReturnType.GetProperty(nameof(Task<object>.Result)).GetValue(task) : null;
                 }
+
+                args.ReturnValue = returnValue;
+            }
+            catch (Exception exception)
+            {
+                args.Exception = exception;
             }
 
             foreach (var aspect in aspects.Reverse())
