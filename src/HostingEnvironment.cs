@@ -27,7 +27,7 @@ namespace NORSAREL.Foundation.SF
 			Environment = configuration["ENVIRONMENT"] ?? configuration["Environment"] ?? configuration["environment"];
 			// Fails construction when no environment is configured, so the Is* checks can rely on
 			// Environment being set.
-			if (Environment.IsNullOrEmpty()) throw new BrilatroApplicationException(121072004, "Can not get environment configuration from IConfiguration while initilizing the HostingEnvironment");
+			if (Environment.IsNullOrEmpty()) throw new BrilatroApplicationException(EventCode.CanNotGetEnvironmentConfiguration, "Can not get environment configuration from IConfiguration while initilizing the HostingEnvironment");
 			ApplicationName = serviceContext.ServiceName.ToString();
 
 			ApplicationVersion = serviceContext.CodePackageActivationContext.CodePackageVersion;

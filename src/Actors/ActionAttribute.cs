@@ -43,12 +43,12 @@ namespace NORSAREL.Foundation.SF.Actors
 			// exit.
 			if (!(args.Instance is IBrilatroActor brilatroActor))
 			{
-				throw new BrilatroException(121072001, $"{args.Instance.GetType().FullName} can not be appiled to {typeof(IBrilatroActor)}.");
+				throw new BrilatroException(EventCode.ActorIsNotBrilatroActor, $"{args.Instance.GetType().FullName} can not be appiled to {typeof(IBrilatroActor)}.");
 			}
 			// The call context must be the last argument, since its sequence number keys the
 			// stored results.
 			var context = args.Arguments.LastOrDefault() as NORSAREL.Foundation.SF.ServiceCallContext;
-			if (context == null) throw new BrilatroException(121073002, $"The last argument of {brilatroActor.GetType().FullName} action must be an instance of {typeof(NORSAREL.Foundation.SF.ServiceCallContext)}.");
+			if (context == null) throw new BrilatroException(EventCode.NoServiceCallContextArg, $"The last argument of {brilatroActor.GetType().FullName} action must be an instance of {typeof(NORSAREL.Foundation.SF.ServiceCallContext)}.");
 
 			// A stored result for this sequence number is returned without running the body, so a
 			// retried call does not repeat its effects.
@@ -75,11 +75,11 @@ namespace NORSAREL.Foundation.SF.Actors
 		{
 			if (!(args.Instance is IBrilatroActor brilatroActor))
 			{
-				throw new BrilatroException(121072001, $"{args.Instance.GetType().FullName} can not be appiled to {typeof(IBrilatroActor)}.");
+				throw new BrilatroException(EventCode.ActorIsNotBrilatroActor, $"{args.Instance.GetType().FullName} can not be appiled to {typeof(IBrilatroActor)}.");
 			}
 			var context = args.Arguments.LastOrDefault() as NORSAREL.Foundation.SF.ServiceCallContext;
 
-			if (context == null) throw new BrilatroException(121073002, $"The last argument of {brilatroActor.GetType().FullName} method must be an instance of {typeof(NORSAREL.Foundation.SF.ServiceCallContext)}.");
+			if (context == null) throw new BrilatroException(EventCode.NoServiceCallContextArg, $"The last argument of {brilatroActor.GetType().FullName} method must be an instance of {typeof(NORSAREL.Foundation.SF.ServiceCallContext)}.");
 
 			if (args.Exception == null)
 			{

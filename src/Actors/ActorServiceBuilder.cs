@@ -179,7 +179,7 @@ namespace NORSAREL.Foundation.SF.Actors
                         return new BrilatroActorStateManager<TBrilatroActorState>((BrilatroActorBase<TBrilatroActorState>)actor, stateProvider);
                     }
 
-                    throw new BrilatroException(121072001, $"{actor.GetType()} must be inherit from BrilatroActor");
+                    throw new BrilatroException(EventCode.ActorIsNotBrilatroActor, $"{actor.GetType()} must be inherit from BrilatroActor");
                 }, new DatabaseActorStateProvider<TBrilatroActorState>(ActorType,
                                                       actorDatabaseStorageProviderSettings,
                                                       applicationServiceProvider.GetService<ILoggerFactory>(),
@@ -214,7 +214,7 @@ namespace NORSAREL.Foundation.SF.Actors
                             return new BrilatroActorStateManager<TBrilatroActorState>((BrilatroActorBase<TBrilatroActorState>)actor, stateProvider);
                         }
 
-                        throw new BrilatroException(121072001, $"{actor.GetType()} must be inherit from BrilatroActor");
+                        throw new BrilatroException(EventCode.ActorIsNotBrilatroActor, $"{actor.GetType()} must be inherit from BrilatroActor");
                     },
                     new DatabaseActorStateProvider<TBrilatroActorState>(ActorType,actorDatabaseStorageProviderSettings, applicationServiceProvider.GetService<ILoggerFactory>(), applicationServiceProvider.GetService<IOptions<DataOptions>>()),
                     actorServiceSettings);

@@ -192,7 +192,7 @@ namespace NORSAREL.Foundation.SF.Actors
             // that go through this hook.
             if (this.Frozen && !s_methodNames.Contains(actorMethodContext.MethodName))
             {
-                throw new BrilatroException(121000003, $"Servie is unavailable because the actor({this.GetType().Name}: {this.Id}) is frozen.");
+                throw new BrilatroException(EventCode.ActorIsFrozen, $"Servie is unavailable because the actor({this.GetType().Name}: {this.Id}) is frozen.");
             }
             // Only real interface calls count as activity; timer and reminder callbacks do not
             // refresh LastActivingTime.

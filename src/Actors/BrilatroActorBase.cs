@@ -46,8 +46,8 @@ namespace NORSAREL.Foundation.SF.Actors
         /// </summary>
         public ILogger Logger => this.LoggerFactory.CreateLogger(this.GetType());
 
-        protected int ActorHasAlreadyInitialized { get; set; } = 121070004;
-        protected int ActorHasNotBeenInitialized { get; set; } = 121070005;
+        protected int ActorHasAlreadyInitialized { get; set; } = EventCode.ActorHasAlreadyInitialized;
+        protected int ActorHasNotBeenInitialized { get; set; } = EventCode.ActorHasNotBeenInitialized;
 
         protected virtual bool Initialized { get; set; }
         protected List<KeyValuePair<string, object>> Processed { get; set; } = new List<KeyValuePair<string, object>>();
@@ -130,7 +130,7 @@ namespace NORSAREL.Foundation.SF.Actors
         #region General Action
         public void LogActionBegan(string methodName, string sequenceNo)
         {
-            this.Logger.Info(121000001,
+            this.Logger.Info(EventCode.ActorActionBegan,
                 $"{this.GetType().Name}({this.Id}) {methodName}({sequenceNo}) began at {Time.Now.ToReadableString()}.");
         }
         /// <summary>
@@ -140,7 +140,7 @@ namespace NORSAREL.Foundation.SF.Actors
         {
             if (actionEventCode == default(int))
             {
-                actionEventCode = 121000002;
+                actionEventCode = EventCode.ActorActionEnded;
             }
             this.Logger.Info(actionEventCode,
                 $"{this.GetType().Name}({this.Id}) {methodName}({sequenceNo}) succeeded at {Time.Now.ToReadableString()}."
@@ -218,14 +218,14 @@ namespace NORSAREL.Foundation.SF.Actors
         }
         public void LogTimerCallbackBegan(string methodName)
         {
-            this.Logger.Info(121000006,
+            this.Logger.Info(EventCode.ActorTimerCallbackBegan,
                 $"{this.GetType().Name}({this.Id}) TimerCallback({methodName}) began at {Time.Now.ToReadableString()}.");
         }
         public void LogTimerCallbackSucceeded(string methodName, int callbackEventCode, object[] args)
         {
             if (callbackEventCode == default(int))
             {
-                callbackEventCode = 121000007;
+                callbackEventCode = EventCode.ActorTimerCallbackEnded;
             }
             this.Logger.Info(callbackEventCode,
                 $"{this.GetType().Name}({this.Id}) TimerCallback({methodName}) succeeded at {Time.Now.ToReadableString()}."
@@ -258,14 +258,14 @@ namespace NORSAREL.Foundation.SF.Actors
         }
         public void LogReminderCallbackBegan(string methodName)
         {
-            this.Logger.Info(121000008,
+            this.Logger.Info(EventCode.ActorReminderCallbackBegan,
                 $"{this.GetType().Name}({this.Id}) ReminderCallback({methodName}) began at {Time.Now.ToReadableString()}.");
         }
         public void LogReminderCallbackSucceeded(string methodName, int callbackEventCode, object[] args)
         {
             if (callbackEventCode == default(int))
             {
-                callbackEventCode = 121000009;
+                callbackEventCode = EventCode.ActorReminderCallbackEnded;
             }
             this.Logger.Info(callbackEventCode,
                 $"{this.GetType().Name}({this.Id}) ReminderCallback({methodName}) succeeded at {Time.Now.ToReadableString()}."

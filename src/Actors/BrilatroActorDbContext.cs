@@ -22,7 +22,7 @@ namespace NORSAREL.Foundation.SF.Actors
         {
             if (options == null || options.Value?.ConnectionString == null)
             {
-                throw new BrilatroException(121001013, $"The connection string for {this.GetType().FullName} is null.");
+                throw new BrilatroException(EventCode.ActorDBContextConnectionStringIsNull, $"The connection string for {this.GetType().FullName} is null.");
             }
             _settings = settings ?? new BrilatroActorDatabaseStorageProviderSettings();
             _options = options;

@@ -41,7 +41,7 @@ namespace NORSAREL.Foundation.SF.Actors
         {
             if (!(args.Instance is IBrilatroActor brilatroActor))
             {
-                throw new BrilatroException(121072001, $"{args.Instance.GetType().FullName} can not be appiled to {typeof(IBrilatroActor)}.");
+                throw new BrilatroException(EventCode.ActorIsNotBrilatroActor, $"{args.Instance.GetType().FullName} can not be appiled to {typeof(IBrilatroActor)}.");
             }
 
             // Callbacks take no call context, so the method name identifies the run.
@@ -55,7 +55,7 @@ namespace NORSAREL.Foundation.SF.Actors
         {
             if (!(args.Instance is IBrilatroActor brilatroActor))
             {
-                throw new BrilatroException(121072001, $"{args.Instance.GetType().FullName} can not be appiled to {typeof(IBrilatroActor)}.");
+                throw new BrilatroException(EventCode.ActorIsNotBrilatroActor, $"{args.Instance.GetType().FullName} can not be appiled to {typeof(IBrilatroActor)}.");
             }
             // Success and failure are both reported through the same request outcome calls that
             // actions use.

@@ -49,7 +49,7 @@ namespace NORSAREL.Foundation.SF.Actors
             IBrilatroActor actor = args.Instance as IBrilatroActor;
             if (actor == null)
             {
-                throw new BrilatroException(121072001,
+                throw new BrilatroException(EventCode.ActorIsNotBrilatroActor,
                     $"{args.Instance.GetType().FullName} can not be appiled to {typeof(IBrilatroActor)}.");
             }
             // The callback start is recorded before the start is logged, and both happen before
@@ -65,7 +65,7 @@ namespace NORSAREL.Foundation.SF.Actors
             IBrilatroActor actor = args.Instance as IBrilatroActor;
             if (actor == null)
             {
-                throw new BrilatroException(121072001,
+                throw new BrilatroException(EventCode.ActorIsNotBrilatroActor,
                     $"{args.Instance.GetType().FullName} can not be appiled to {typeof(IBrilatroActor)}.");
             }
             // A null Exception means the callback returned normally, so success is counted and

@@ -66,7 +66,7 @@ namespace NORSAREL.Foundation.SF.Actors.Internal
                 }
                 else
                 {
-                    throw new BrilatroException(121072002, $"Could not resolve a service of type '{parameter.ParameterType.FullName}' " +
+                    throw new BrilatroException(EventCode.CanNotResolveServiceInActorServiceBuilder, $"Could not resolve a service of type '{parameter.ParameterType.FullName}' " +
                                                           $"for the parameter '{parameter.Name}' of method '{MethodInfo.Name}' on type " +
                                                           $"'{MethodInfo.DeclaringType?.FullName}'.");
                 }
