@@ -47,8 +47,8 @@ namespace NORSAREL.Foundation.SF.Actors
 			}
 			// The call context must be the last argument, since its sequence number keys the
 			// stored results.
-			var context = args.Arguments.LastOrDefault() as NORSAREL.Foundation.SF.ServiceCallContext;
-			if (context == null) throw new BrilatroException(EventCode.NoServiceCallContextArg, $"The last argument of {brilatroActor.GetType().FullName} action must be an instance of {typeof(NORSAREL.Foundation.SF.ServiceCallContext)}.");
+			var context = args.Arguments.LastOrDefault() as ServiceCallContext;
+			if (context == null) throw new BrilatroException(EventCode.NoServiceCallContextArg, $"The last argument of {brilatroActor.GetType().FullName} action must be an instance of {typeof(ServiceCallContext)}.");
 
 			// A stored result for this sequence number is returned without running the body, so a
 			// retried call does not repeat its effects.
@@ -77,9 +77,9 @@ namespace NORSAREL.Foundation.SF.Actors
 			{
 				throw new BrilatroException(EventCode.ActorIsNotBrilatroActor, $"{args.Instance.GetType().FullName} can not be appiled to {typeof(IBrilatroActor)}.");
 			}
-			var context = args.Arguments.LastOrDefault() as NORSAREL.Foundation.SF.ServiceCallContext;
+			var context = args.Arguments.LastOrDefault() as ServiceCallContext;
 
-			if (context == null) throw new BrilatroException(EventCode.NoServiceCallContextArg, $"The last argument of {brilatroActor.GetType().FullName} method must be an instance of {typeof(NORSAREL.Foundation.SF.ServiceCallContext)}.");
+			if (context == null) throw new BrilatroException(EventCode.NoServiceCallContextArg, $"The last argument of {brilatroActor.GetType().FullName} method must be an instance of {typeof(ServiceCallContext)}.");
 
 			if (args.Exception == null)
 			{

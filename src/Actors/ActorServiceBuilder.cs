@@ -31,7 +31,7 @@ namespace NORSAREL.Foundation.SF.Actors
         private readonly List<Action<IConfigurationBuilder, IServiceProvider>> _configureAppConfigurationBuilderDelegates = new List<Action<IConfigurationBuilder, IServiceProvider>>();
         private readonly IServiceCollection _services;
 
-        private bool _webHostBuilt;
+        private bool _actorServiceBuilt;
 
         /// <summary>
         /// Seeds Configuration from environment variables only, so settings and the startup class
@@ -248,12 +248,12 @@ namespace NORSAREL.Foundation.SF.Actors
         {
             // Guards against building twice. The delegates would otherwise run again and add
             // duplicate registrations to the shared _services.
-            if (_webHostBuilt)
+            if (_actorServiceBuilt)
             {
                 throw new InvalidOperationException("ActorServiceBuilder allows creation only of a single instance of ActorService.");
             }
 
-            _webHostBuilt = true;
+            _actorServiceBuilt = true;
 
             // Later sources override earlier ones. The order is environment values, then cluster
             // Config package settings, then appsettings.json, then the environment-specific JSON,

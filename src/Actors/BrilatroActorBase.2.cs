@@ -23,7 +23,7 @@ namespace NORSAREL.Foundation.SF.Actors
         /// </summary>
         private static readonly string[] s_methodNames = { "FreezeAsync", "UnfreezeAsync", "ReloadStateAsync", "DumpStateAsync", "GetStateAsync", "SetStateAsync", "RemoveAsync", "GetInfoAsync" };
 
-        protected BrilatroActorBase(ActorService actorService, ActorId actorId, System.IServiceProvider serviceProvider) : base(actorService, actorId, serviceProvider)
+        protected BrilatroActorBase(ActorService actorService, ActorId actorId, IServiceProvider serviceProvider) : base(actorService, actorId, serviceProvider)
         {
         }
 
@@ -106,7 +106,7 @@ namespace NORSAREL.Foundation.SF.Actors
             // Freezing first makes calls after removal fail fast instead of working on state that
             // is gone from the store.
             await this.FreezeAsync();
-            await this.StateManager.RemoveStateAsync("__BrilatroActorState__");
+            await this.StateManager.RemoveStateAsync(Constants.BrilatroActorStateKey);
             await this.StateManager.SaveStateAsync();
             // Clearing the cache after the save keeps the removed entry from being served from
             // memory.
@@ -176,11 +176,11 @@ namespace NORSAREL.Foundation.SF.Actors
                         return this.AutoDumpAsync();
                     }, null, this.AutoDumpDueTime, this.AutoDumpPeriod);
             }
-            var retry = await this.StateManager.TryGetStateAsync<TBrilatroActorState>("__BrilatroActorState__");
+            var persistedState = await this.StateManager.TryGetStateAsync<TBrilatroActorState>(Constants.BrilatroActorStateKey);
             // A missing entry gives a fresh record with only ActorId set and CreateTime at
             // MinValue, so Initialized stays false until the first save.
-            this.State = retry.HasValue ? retry.Value : new TBrilatroActorState() { ActorId = Id.ToString() };
-            this.HasDataPersisted = retry.HasValue;
+            this.State = persistedState.HasValue ? persistedState.Value : new TBrilatroActorState() { ActorId = Id.ToString() };
+            this.HasDataPersisted = persistedState.HasValue;
             await this.InternalReloadAsync();
 
             await base.OnActivateAsync();
@@ -244,7 +244,7 @@ namespace NORSAREL.Foundation.SF.Actors
             // stamps have already been applied to State.
             if (this.ShouldSaveStateAsync())
             {
-                await this.StateManager.SetStateAsync("__BrilatroActorState__", this.State, cancellationToken);
+                await this.StateManager.SetStateAsync(Constants.BrilatroActorStateKey, this.State, cancellationToken);
                 await this.StateManager.SaveStateAsync(cancellationToken);
                 // Subclasses get InternalReloadAsync after each successful save as well as on
                 // activation.
@@ -286,7 +286,7 @@ namespace NORSAREL.Foundation.SF.Actors
             // State is null while the read awaits, so anything reading State in that window sees
             // null.
             this.State = default(TBrilatroActorState);
-            var persistedState = await this.StateManager.TryGetStateAsync<TBrilatroActorState>("__BrilatroActorState__");
+            var persistedState = await this.StateManager.TryGetStateAsync<TBrilatroActorState>(Constants.BrilatroActorStateKey);
             this.State = persistedState.HasValue ? persistedState.Value : new TBrilatroActorState() { ActorId = Id.ToString() };
             await this.InternalReloadAsync();
         }

@@ -353,8 +353,8 @@ namespace NORSAREL.Foundation.SF.Actors
             // Checking Initializeing status of Actor.
             if (!s_ignoreInitializingActions.ContainsKey(actionKey) && actorMethodContext.CallType == ActorCallType.ActorInterfaceMethod)
             {
-                bool isInitializingAction = s_isInitializingActions.ContainsKey(this.GetType().FullName + "." + actorMethodContext.MethodName);
-                bool requireInitializedAction = s_requireInitializedActions.ContainsKey(this.GetType().FullName + "." + actorMethodContext.MethodName);
+                bool isInitializingAction = s_isInitializingActions.ContainsKey(actionKey);
+                bool requireInitializedAction = s_requireInitializedActions.ContainsKey(actionKey);
                 // Reflection runs only the first time a key is seen. Once it is classified into
                 // one of the three static sets, later calls of that key on any instance of the
                 // type use the cached result.

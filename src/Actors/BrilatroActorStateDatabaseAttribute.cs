@@ -5,7 +5,7 @@ namespace NORSAREL.Foundation.SF.Actors
 	/// Names the table, and optionally the schema, for a class's actor state; the schema stays null
 	/// with the one-argument form.
 	/// </summary>
-	[AttributeUsageAttribute(AttributeTargets.Class, Inherited = false)]
+	[AttributeUsage(AttributeTargets.Class, Inherited = false)]
 	public sealed class BrilatroActorStateDatabaseAttribute : Attribute
 	{
 		public BrilatroActorStateDatabaseAttribute(string table)

@@ -35,7 +35,7 @@ namespace NORSAREL.Foundation.SF.Actors
         /// This constructor leaves every setting at its default; DeserializeFields fills them in
         /// afterwards.
         /// </summary>
-        protected TimerCallbackAttribute(PortableFormatterConstructorContext context)
+        private TimerCallbackAttribute(PortableFormatterConstructorContext context)
         {
         }
 
@@ -116,7 +116,7 @@ namespace NORSAREL.Foundation.SF.Actors
             {
                 // The constructor arguments are ignored, because every setting travels as an
                 // initialization argument.
-                return new TimerCallbackAttribute((PortableFormatterConstructorContext)null);
+                return new TimerCallbackAttribute(null);
             }
         }
     }
